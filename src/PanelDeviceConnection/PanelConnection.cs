@@ -112,6 +112,7 @@ namespace PanelDeviceConnection
         public void DiconnectPanel()
         {
             _isTryingConnect = false;
+            _connected = false;
             _tcpClient.Disconnect();
 
             _tcpClient.OnDataReceivedByte -= _tcpClient_OnDataReceivedByte;
