@@ -1,4 +1,3 @@
-using PanelDeviceConnection;
 using System;
 using System.Net;
 using System.Net.Sockets;
