@@ -184,7 +184,7 @@ namespace PanelDeviceConnection
                 byte[] pannelColor = new byte[1];
                 pannelColor[0] = Convert.ToByte(color);
                 byte[] sourceText = Encoding.ASCII.GetBytes(text);
-                if (sourceText.Length <= 8)
+                if (sourceText.Length <= endPanelText.Length)
                 {
                     int counter = beginText.Length + checksum.Length + endPanelText.Length + pannelColor.Length;
                     byte[] textToDisplay = new byte[counter];
